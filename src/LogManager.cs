@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Timers;
+
+namespace Garsafen.PTZAssistant.Managers
+{
+    public class LogManager
+    {
+        private static TextWriterTraceListener t = new TextWriterTraceListener();
+        private static string file;
+
+        private static Timer timer = new Timer(6000 * 1000);
+        private static void timer_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            try
+            {
+                if (File.Exists(file))
+                {
+                    DateTime date = File.GetCreationTime(file);
+                    if ((DateTime.Now - date).TotalDays >= 15)
+                    {
+                        File.Delete(file);
+                    }
+                }
+            }
+            catch { }
+        }
+
+        public static void Init(string path)
+        {
+            file = Path.Combine(path, "logs.dat");
+            t = new TextWriterTraceListener(file);
+            t.Name = "LogManager";
+            if (Trace.Listeners[t.Name] != null)
+                Trace.Listeners.Remove(t.Name);
+            Trace.Listeners.Add(t);
+            timer.Elapsed += timer_Elapsed;
+            timer.Start();
+            timer_Elapsed(null, null);
+        }
+   
+        public static void Write(Exception ex)
+        {
+            Write(ex.Message + "\r\n" + ex.StackTrace);
+        }
+
+        public static void Write(string text)
+        {
+            string message = string.Format("{0}:\t{1}", DateTime.Now, text);
+            try
+            {
+                Trace.WriteLine(message);
+            }
+            catch { }
+        }
+    }
+}
