@@ -36,6 +36,7 @@ namespace Garsafen.PTZAssistant.Managers
             if (Trace.Listeners[t.Name] != null)
                 Trace.Listeners.Remove(t.Name);
             Trace.Listeners.Add(t);
+            Trace.AutoFlush = true;
             timer.Elapsed += timer_Elapsed;
             timer.Start();
             timer_Elapsed(null, null);

@@ -1,0 +1,6 @@
+namespace Garsafen.PTZAssistant.Entities
+{
+    public class ApplicationSettings
+    {
+    }
+}
