@@ -31,9 +31,9 @@ namespace Garsafen.PTZAssistant.Example
             {
                 OnvifConnector.DiscoveryAddress = address;
                 discovery.Run();
+                // le risposte della discovery arrivano in qualche secondo
+                Thread.Sleep(3000);
             }
-            // le risposte della discovery arrivano in qualche secondo
-            Thread.Sleep(3000);
 
             foreach (var device in discovery.Devices.ToList())
             {
