@@ -61,8 +61,8 @@ namespace Garsafen.PTZAssistant.Managers
 
                 return Encoding.UTF8.GetString(data, 0, data.Length);
             }
-            catch
-            { return string.Empty; }
+            catch (Exception ex)
+            { LogManager.Write(ex); return string.Empty; }
         }
 
         public string CalculateMD5Hash(string input)

@@ -21,6 +21,9 @@ namespace Garsafen.PTZAssistant.Managers
                     DateTime date = File.GetCreationTime(file);
                     if ((DateTime.Now - date).TotalDays >= 15)
                     {
+                        // il listener tiene aperto il file: lo chiudo e alla prossima scrittura lo riapre
+                        t.Writer.Close();
+                        t.Writer = null;
                         File.Delete(file);
                     }
                 }
