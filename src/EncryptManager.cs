@@ -8,10 +8,10 @@ namespace Garsafen.PTZAssistant.Managers
 {
     public class EncryptManager
     {
-        private const string k = "CHANGEME";
+        private const string DefaultKey = "CHANGEME";
         public static string Encrypt(string text)
         {
-            return Encrypt(text, k);
+            return Encrypt(text, DefaultKey);
         }
 
         public static string Encrypt(string text, string stringKey)
@@ -39,7 +39,7 @@ namespace Garsafen.PTZAssistant.Managers
 
         public static string Decrypt(string text)
         {
-            return Decrypt(text, k);
+            return Decrypt(text, DefaultKey);
         }
   
         public static string Decrypt(string text, string stringKey)
@@ -57,7 +57,6 @@ namespace Garsafen.PTZAssistant.Managers
                 cs.Write(inputBytes, 0, inputBytes.Length);
                 cs.FlushFinalBlock();
                 var data = ms.ToArray();
-                string dataString = Encoding.UTF8.GetString(data, 0, data.Length);
 
                 return Encoding.UTF8.GetString(data, 0, data.Length);
             }
