@@ -8,7 +8,7 @@ namespace Garsafen.PTZAssistant.Managers
 {
     public class LogManager
     {
-        private static TextWriterTraceListener t = new TextWriterTraceListener();
+        private static TextWriterTraceListener listener = new TextWriterTraceListener();
         private static string file;
 
         private static Timer timer = new Timer(6000 * 1000);
@@ -22,8 +22,8 @@ namespace Garsafen.PTZAssistant.Managers
                     if ((DateTime.Now - date).TotalDays >= 15)
                     {
                         // il listener tiene aperto il file: lo chiudo e alla prossima scrittura lo riapre
-                        t.Writer.Close();
-                        t.Writer = null;
+                        listener.Writer.Close();
+                        listener.Writer = null;
                         File.Delete(file);
                     }
                 }
@@ -34,11 +34,11 @@ namespace Garsafen.PTZAssistant.Managers
         public static void Init(string path)
         {
             file = Path.Combine(path, "logs.dat");
-            t = new TextWriterTraceListener(file);
-            t.Name = "LogManager";
-            if (Trace.Listeners[t.Name] != null)
-                Trace.Listeners.Remove(t.Name);
-            Trace.Listeners.Add(t);
+            listener = new TextWriterTraceListener(file);
+            listener.Name = "LogManager";
+            if (Trace.Listeners[listener.Name] != null)
+                Trace.Listeners.Remove(listener.Name);
+            Trace.Listeners.Add(listener);
             Trace.AutoFlush = true;
             timer.Elapsed += timer_Elapsed;
             timer.Start();
